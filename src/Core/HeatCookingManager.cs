@@ -404,7 +404,7 @@ namespace HeatCooking.Core
                 if (fastestCookSpeed > 0.0001f)
                 {
                     float progress = _cooker.CookItem(item, fastestCookSpeed, COOK_INTERVAL);
-                    if (progress >= 1f) itemsCooking++;
+                    itemsCooking++;
                     return progress;
                 }
             }
