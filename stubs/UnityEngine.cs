@@ -78,7 +78,7 @@ namespace UnityEngine
 
     public enum FindObjectsInactive { Exclude, Include }
 
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public class GameObject : Object
     {
