@@ -57,8 +57,8 @@ public class Item : MonoBehaviourPun
 
     public Vector3 Center() => transform.position;
 
-    /// <summary>The item's entry under the key, or null when it has none.</summary>
-    public T GetData<T>(DataEntryKey key) where T : DataEntry => data.TryGetDataEntry(key, out T value) ? value : null;
+    /// <summary>The item's entry under the key, or null when it has none; an entry of another type throws InvalidCastException.</summary>
+    public T GetData<T>(DataEntryKey key) where T : DataEntry => data.data.TryGetValue(key, out var entry) ? (T)entry : null;
 }
 
 public class Backpack : Item { }

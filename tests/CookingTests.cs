@@ -11,6 +11,9 @@ namespace HeatCooking.Tests
 {
     public class CookingTests
     {
+        /// <summary>A CookedAmount entry of the wrong type, as corrupt item data holds.</summary>
+        private class CorruptEntry : DataEntry { }
+
         [Fact]
         public void VolcanoGate_CooksOnlyWhileTheSegmentIsActiveAndStopsTheSmokeOnLeaving()
         {
@@ -62,7 +65,7 @@ namespace HeatCooking.Tests
         }
 
         [Fact]
-        public void GroundCooking_RisesALevelAtEachFullProgressWithSmokeUpTo12_OnlyInReach()
+        public void GroundCooking_RisesALevelAtEachFullProgressWithSmokeUpTo12_OnlyInReach_SkippingCorruptData()
         {
             Load();
             Emitter(Level(), 0f);
@@ -70,6 +73,8 @@ namespace HeatCooking.Tests
             var nearlyDone = Food(-1f, cooked: 11);
             var outOfReach = Food(6.1f);
             var notCookable = Food(2f, cookable: false);
+            var corrupt = Food(0.5f, cooked: null);
+            corrupt.data.data[DataEntryKey.CookedAmount] = new CorruptEntry();
 
             Assert.True(RunUntil(() => Smoking(food)));
             Assert.Equal(0, Cooked(food));
@@ -81,6 +86,7 @@ namespace HeatCooking.Tests
             Assert.False(Smoking(nearlyDone));
             Assert.Equal(0, Cooked(outOfReach));
             Assert.Equal(0, Cooked(notCookable));
+            Assert.False(Smoking(corrupt));
         }
 
         [Fact]

@@ -59,9 +59,11 @@ namespace HeatCooking.Core
             if (!cooker.canBeCooked) return false;
 
             // Check cooked amount limit (12)
-            var intData = item.GetData<IntItemData>(DataEntryKey.CookedAmount);
-            // A missing CookedAmount entry counts as uncooked and passes; 12 is the cap that
-            // ApplyCookedState also enforces.
+            IntItemData intData;
+            try { intData = item.GetData<IntItemData>(DataEntryKey.CookedAmount); }
+            catch { return false; }
+            // A missing CookedAmount entry counts as uncooked and passes, while a read that throws
+            // fails; 12 is the cap that ApplyCookedState also enforces.
             if (intData != null && intData.Value >= 12) return false;
 
             // Check if carried and settings permit
@@ -164,8 +166,8 @@ namespace HeatCooking.Core
                     IntItemData cookedData;
                     try { cookedData = visualItem.GetData<IntItemData>(DataEntryKey.CookedAmount); }
                     catch { continue; }
-                    // Unlike ShouldCookItem, a missing CookedAmount entry excludes the item here,
-                    // and a read that throws does the same.
+                    // Unlike ShouldCookItem, a missing CookedAmount entry excludes the item here; a
+                    // read that throws excludes it in both.
                     if (cookedData == null) continue;
                     if (cookedData.Value >= 12) continue;
 
