@@ -83,8 +83,8 @@ namespace HeatCooking.Patches
 
             if (resolvedHeldItem != null)
             {
-                HeldItemTracker.SetHeldItem(character, resolvedHeldItem);
                 var cached = HeldItemTracker.GetHeldItem(character);
+                HeldItemTracker.SetHeldItem(character, resolvedHeldItem);
                 if (cached != resolvedHeldItem)
                     Plugin.LogDebug($"📦 Held item: {character.characterName} -> {resolvedHeldItem.UIData?.itemName ?? "Unknown"} (slot: {currentSelectedSlot})");
             }
