@@ -129,8 +129,8 @@ namespace HeatCooking.Core
 
         /// <summary>
         /// One cook tick. It purges destroyed tracker entries and gathers active emitters. It then
-        /// cooks ground, backpack and held items in that order, all sharing itemsInHeat so none is
-        /// cooked twice.
+        /// cooks ground, backpack and held items in that order, all sharing processedItems so none
+        /// is cooked twice.
         /// </summary>
         private void CookItems()
         {
@@ -138,7 +138,7 @@ namespace HeatCooking.Core
             _tracker.Cleanup();
 
             var activeEmitters = _scanner.GetActiveEmitters();
-            var itemsInHeat = new HashSet<Item>();
+            var processedItems = new HashSet<Item>();
             
             // Both this test and the one inside LogActiveEmitters must pass, so the emitter list
             // is logged only on frames that are multiples of 60.
@@ -173,23 +173,23 @@ namespace HeatCooking.Core
                 // ShouldCookItem is the cooker's filter, and it runs before any heat test.
                 if (!_cooker.ShouldCookItem(item)) continue;
 
-                float cookSpeed = ProcessItemInHeatZone(item, activeEmitters, ref itemsInHeatZone, ref itemsCooking, itemsInHeat);
+                float progress = ProcessItemInHeatZone(item, activeEmitters, ref itemsInHeatZone, ref itemsCooking, processedItems);
                 // The returned value is the item's progress after this tick, so 1 or more counts
                 // as completed.
-                if (cookSpeed >= 1f) itemsCompleted++;
+                if (progress >= 1f) itemsCompleted++;
             }
 
 
             // Also cook items inside teammates' backpacks (if config enabled)
             if (Plugin.CookBackpackItems.Value)
             {
-                CookBackpackItems(activeEmitters, itemsInHeat, ref itemsInHeatZone, ref itemsCooking, ref itemsCompleted);
+                CookBackpackItems(activeEmitters, processedItems, ref itemsInHeatZone, ref itemsCooking, ref itemsCompleted);
             }
 
             // Also cook held items (if config enabled)
             if (Plugin.CookHeldItems.Value)
             {
-                CookHeldItems(activeEmitters, itemsInHeat, ref itemsCompleted);
+                CookHeldItems(activeEmitters, processedItems, ref itemsCompleted);
             }
 
             _logCounter++;
@@ -303,7 +303,7 @@ namespace HeatCooking.Core
                 Vector3 heldPos = character.Center;
                 bool foundInHeat = false;
                 float nearestDistance = float.MaxValue;
-                float fastestCookSpeed = 0f;
+                float nearestCookSpeed = 0f;
 
                 foreach (var emitter in activeEmitters)
                 {
@@ -323,7 +323,7 @@ namespace HeatCooking.Core
                         if (distance < nearestDistance)
                         {
                             nearestDistance = distance;
-                            fastestCookSpeed = _cooker.ComputeCookSpeed(heldPos, emitter);
+                            nearestCookSpeed = _cooker.ComputeCookSpeed(heldPos, emitter);
                         }
                     }
                 }
@@ -335,9 +335,9 @@ namespace HeatCooking.Core
                     
                     heldItemsChecked++;
                     
-                    if (fastestCookSpeed > 0.0001f)
+                    if (nearestCookSpeed > 0.0001f)
                     {
-                        float progress = _cooker.CookItem(heldItem, fastestCookSpeed, COOK_INTERVAL);
+                        float progress = _cooker.CookItem(heldItem, nearestCookSpeed, COOK_INTERVAL);
                         if (progress >= 1f) 
                         {
                             itemsCompleted++;
@@ -373,7 +373,7 @@ namespace HeatCooking.Core
             
             bool foundInHeat = false;
             float nearestDistance = float.MaxValue;
-            float fastestCookSpeed = 0f;
+            float nearestCookSpeed = 0f;
 
             Vector3 itemPos = _cooker.GetItemPosition(item);
 
@@ -390,7 +390,7 @@ namespace HeatCooking.Core
                     if (distance < nearestDistance)
                     {
                         nearestDistance = distance;
-                        fastestCookSpeed = _cooker.ComputeCookSpeed(itemPos, emitter);
+                        nearestCookSpeed = _cooker.ComputeCookSpeed(itemPos, emitter);
                     }
                 }
             }
@@ -401,9 +401,9 @@ namespace HeatCooking.Core
                 processedItems.Add(item);
                 
                 itemsInHeat++;
-                if (fastestCookSpeed > 0.0001f)
+                if (nearestCookSpeed > 0.0001f)
                 {
-                    float progress = _cooker.CookItem(item, fastestCookSpeed, COOK_INTERVAL);
+                    float progress = _cooker.CookItem(item, nearestCookSpeed, COOK_INTERVAL);
                     itemsCooking++;
                     return progress;
                 }
