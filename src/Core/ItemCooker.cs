@@ -52,11 +52,11 @@ namespace HeatCooking.Core
             if (item == null) return false;
 
             // Get the ItemCooking component
-            var cooker = item.GetComponent<ItemCooking>();
-            if (cooker == null) return false;
+            var itemCooking = item.GetComponent<ItemCooking>();
+            if (itemCooking == null) return false;
 
             // Must be cookable
-            if (!cooker.canBeCooked) return false;
+            if (!itemCooking.canBeCooked) return false;
 
             // Check cooked amount limit (12)
             IntItemData intData;
@@ -357,8 +357,8 @@ namespace HeatCooking.Core
         {
             if (item == null) return;
             
-            var cooker = item.GetComponent<ItemCooking>();
-            if (cooker == null) return;
+            var itemCooking = item.GetComponent<ItemCooking>();
+            if (itemCooking == null) return;
             
             // We can use the PhotonView to call Master Client RPCs
             var photonView = item.photonView;
@@ -386,10 +386,10 @@ namespace HeatCooking.Core
             Plugin.LogDebug($"📡 SyncCookingStateRPC(FinishCooking) called for {item.UIData?.itemName ?? "Unknown"} (level {currentAmount} -> {currentAmount + 1})");
             
             // Cancel smoke effects
-            cooker.CancelCookingVisuals();
+            itemCooking.CancelCookingVisuals();
             
             // Update behavior required to show cooked model
-            cooker.UpdateCookedBehavior();
+            itemCooking.UpdateCookedBehavior();
         }
     }
 }
