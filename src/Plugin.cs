@@ -51,7 +51,7 @@ namespace HeatCooking
         private void Awake()
         {
             Instance = this;
-            Log = base.Logger;
+            Log = Logger;
 
             DebugLogging = Config.Bind(
                 "General",
@@ -122,7 +122,7 @@ namespace HeatCooking
             {
                 // The manager runs its own Start and Update; nothing here keeps a reference to it.
                 var managerObj = new GameObject("HeatCookingManager");
-                var manager = managerObj.AddComponent<HeatCookingManager>();
+                managerObj.AddComponent<HeatCookingManager>();
                 LogDebug("HeatCookingManager created (host)");
             }
             else

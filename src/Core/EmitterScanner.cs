@@ -93,7 +93,7 @@ namespace HeatCooking.Core
         /// </summary>
         public List<StatusEmitter> GetActiveEmitters()
         {
-            var active = new System.Collections.Generic.List<StatusEmitter>();
+            var active = new List<StatusEmitter>();
             foreach (var e in _cachedEmitters)
             {
                 if (e == null) { continue; }

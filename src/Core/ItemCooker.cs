@@ -379,7 +379,7 @@ namespace HeatCooking.Core
             }
 
             // Call RPC on all clients (2 = FinishCooking)
-            photonView.RPC("SyncCookingStateRPC", Photon.Pun.RpcTarget.All, 2);
+            photonView.RPC("SyncCookingStateRPC", RpcTarget.All, 2);
             
             // After the RPC is issued, the local ItemCooking also cancels its smoke and refreshes
             // the cooked model.
